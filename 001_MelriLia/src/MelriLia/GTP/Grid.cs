@@ -110,6 +110,7 @@ namespace MelriLia.GTP
 		private Control currentEditor;
 		private Cell editCell;
 		private Cell customEditCell;
+		private Cell pendingEdit;
 
 		public event CustomCellEventHandler OnCustomCellDraw;
 		public event EditCellHandler OnBeforeEditCell;
@@ -356,11 +357,19 @@ namespace MelriLia.GTP
 					gridStructure.Select(c, (Control.ModifierKeys & Keys.Control) == Keys.Control);
 				}
 				if (e.Clicks == 2 && e.Button == MouseButtons.Left)
-					StartEdit(c);
+					pendingEdit = c;
 			}
 			else
 				EndEdit(true);
 			gantt.RaiseGridMouseDown(this, e);
+		}
+
+		protected override void OnMouseUp(MouseEventArgs e)
+		{
+			base.OnMouseUp(e);
+			if (pendingEdit != null)
+				StartEdit(pendingEdit);
+			pendingEdit = null;
 		}
 
 		protected override void OnMouseWheel(MouseEventArgs e)
@@ -377,31 +386,46 @@ namespace MelriLia.GTP
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			base.OnKeyDown(e);
-			Cell c = gridStructure.FocusedCell;
 			if (customEditCell != null && (e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape))
 				EndEdit(true);
-			else if (c != null && e.KeyCode != Keys.Enter && e.KeyCode != Keys.Escape && !e.Control && !e.Alt && e.KeyCode != Keys.ShiftKey && e.KeyCode != Keys.ControlKey)
-				StartEdit(c);
+			else if (gridStructure.FocusedCell != null && e.KeyCode == Keys.F2)
+				StartEdit(gridStructure.FocusedCell);
 		}
 
-		protected override void OnControlAdded(ControlEventArgs e)
+		/// <summary>
+		/// A character typed on the focused cell starts its edit with that character.
+		/// </summary>
+		protected override void OnKeyPress(KeyPressEventArgs e)
 		{
-			base.OnControlAdded(e);
-			e.Control.KeyDown += new KeyEventHandler(Child_KeyDown);
+			base.OnKeyPress(e);
+			if (gridStructure.FocusedCell == null || char.IsControl(e.KeyChar) || customEditCell != null)
+				return;
+			e.Handled = true;
+			StartEdit(gridStructure.FocusedCell);
+			if (currentEditor is TextBox)
+			{
+				currentEditor.Text = e.KeyChar.ToString();
+				((TextBox)currentEditor).SelectionStart = 1;
+			}
+			else if (currentEditor is ComboBox)
+			{
+				currentEditor.Text = e.KeyChar.ToString();
+				((ComboBox)currentEditor).SelectionStart = 1;
+			}
 		}
 
-		private void Child_KeyDown(object sender, KeyEventArgs e)
+		/// <summary>
+		/// Enter or Escape in an editor (or the form's custom editor) ends the edit; Escape drops
+		/// the editor's value.
+		/// </summary>
+		protected override bool ProcessDialogKey(Keys keyData)
 		{
-			if (e.KeyCode == Keys.Enter && !(sender is TextBox && ((TextBox)sender).Multiline && e.Shift))
+			if ((keyData == Keys.Enter || keyData == Keys.Escape) && (currentEditor != null || customEditCell != null))
 			{
-				e.Handled = true;
-				EndEdit(true);
+				EndEdit(keyData == Keys.Enter);
+				return true;
 			}
-			else if (e.KeyCode == Keys.Escape)
-			{
-				e.Handled = true;
-				EndEdit(false);
-			}
+			return base.ProcessDialogKey(keyData);
 		}
 
 		/// <summary>
