@@ -36,13 +36,20 @@ namespace GanttTests
 		/// </summary>
 		public static Timer WhenShown<T>(Action<T> aDo) where T : Form
 		{
+			return WhenShown<T>(null, aDo);
+		}
+		/// <summary>
+		/// The same for a form whose type has the given name (such as Mono's MessageBoxForm).
+		/// </summary>
+		public static Timer WhenShown<T>(string typeName, Action<T> aDo) where T : Form
+		{
 			Timer t = new Timer();
 			t.Interval = 100;
 			t.Tick += delegate
 			{
 				foreach (Form f in Application.OpenForms)
 				{
-					if (f is T)
+					if (f is T && (typeName == null || f.GetType().Name == typeName))
 					{
 						t.Stop();
 						aDo((T)f);
