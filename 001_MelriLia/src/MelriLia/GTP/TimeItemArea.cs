@@ -164,7 +164,7 @@ namespace MelriLia.GTP
 					if (tl.OutsideText)
 						tr = new Rectangle(rect.Right + 2, rect.Y, 200, rect.Height);
 					StringFormat sf = new StringFormat();
-					sf.Alignment = tl.HorzAlign;
+					sf.Alignment = tl.OutsideText ? StringAlignment.Near : tl.HorzAlign;
 					sf.LineAlignment = tl.VertAlign;
 					using (SolidBrush b = new SolidBrush(tl.Color))
 						g.DrawString(t.Text, gantt.Font, b, gantt.Turn(tr), sf);
