@@ -434,6 +434,7 @@ namespace GanttTest
 			this.button3.Size = new System.Drawing.Size(64, 48);
 			this.button3.TabIndex = 11;
 			this.button3.Text = "Hide some hours";
+			this.button3.Click += new System.EventHandler(this.button3_Click);
 			// 
 			// button1
 			// 

@@ -519,6 +519,7 @@ namespace MelriLia.GTP
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			base.OnMouseDown(e);
+			Focus();
 			int band = (gantt.ScheduleMode ? Width : Height) / 2;
 			if (e.Button != MouseButtons.Left)
 				return;
