@@ -412,7 +412,7 @@ namespace MelriLia.GTP
 
 		internal override void Draw(Graphics g, Size aSize)
 		{
-			Rectangle r = gantt.Turn(new Rectangle(0, 0, gantt.ScheduleMode ? aSize.Height : aSize.Width, gantt.ScheduleMode ? aSize.Width : aSize.Height));
+			Rectangle r = gantt.Turn(new Rectangle(Point.Empty, aSize));
 			PaintTo(g, r.Width, r.Height);
 		}
 

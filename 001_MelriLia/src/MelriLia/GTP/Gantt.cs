@@ -354,6 +354,7 @@ namespace MelriLia.GTP
 				splitter.Visible = !value;
 				dateScaler.Dock = value ? DockStyle.Left : DockStyle.Top;
 				DateScalerHeight = h;
+				PerformLayout();
 				StructureChanged();
 			}
 		}
