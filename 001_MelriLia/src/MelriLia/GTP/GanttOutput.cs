@@ -53,9 +53,9 @@ namespace MelriLia.GTP
 			dateScaler.printLength = 0;
 			g.Restore(st);
 			scheduleMode = mode;
-			more = printRow + rows.Count < grid.GridStructure.Rows.Count;
 			if (!keepRows)
 				printRow += rows.Count;
+			more = printRow < grid.GridStructure.Rows.Count;
 		}
 		public void PrintEnd()
 		{

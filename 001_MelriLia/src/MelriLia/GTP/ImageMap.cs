@@ -60,18 +60,24 @@ namespace MelriLia.GTP
 	/// </summary>
 	public class ImageMapLogic
 	{
-		private IMapArea[] Produce(ArrayList areas, Point offset, ImageMapActionCallback cb)
+		/// <summary>
+		/// Keeps the areas' parts that show in the control, offset by the point, and hands each
+		/// to the callback.
+		/// </summary>
+		private IMapArea[] Produce(ArrayList areas, Point offset, Size shown, ImageMapActionCallback cb)
 		{
-			IMapArea[] ret = new IMapArea[areas.Count];
-			for (int i = 0; i < areas.Count; i++)
+			ArrayList ret = new ArrayList();
+			foreach (MapArea a in areas)
 			{
-				MapArea a = (MapArea)areas[i];
+				a.rect.Intersect(new Rectangle(Point.Empty, shown));
+				if (a.rect.IsEmpty)
+					continue;
 				a.rect.Offset(offset);
 				if (cb != null)
 					cb(this, a);
-				ret[i] = a;
+				ret.Add(a);
 			}
-			return ret;
+			return (IMapArea[])ret.ToArray(typeof(IMapArea));
 		}
 		/// <summary>
 		/// The pan buttons, then the whole scaler.
@@ -83,7 +89,7 @@ namespace MelriLia.GTP
 			areas.Add(new MapArea(ds, ds.BackwardPan, ds.PanRect(ds.BackwardPan, ds.AxisLength, band)));
 			areas.Add(new MapArea(ds, ds.ForwardPan, ds.PanRect(ds.ForwardPan, ds.AxisLength, band)));
 			areas.Add(new MapArea(ds, ds, new Rectangle(Point.Empty, ds.Size)));
-			return Produce(areas, offset, cb);
+			return Produce(areas, offset, ds.Size, cb);
 		}
 		/// <summary>
 		/// Column headers, expanders of nodes with subnodes, and the cells shown.
@@ -102,7 +108,7 @@ namespace MelriLia.GTP
 				for (int i = 0; i < grid.Columns.Count; i++)
 					areas.Add(new MapArea(grid, n.GetCell(i), new Rectangle(grid.Columns.Left(i), top, grid.Columns[i].Width, r.height)));
 			}
-			return Produce(areas, offset, cb);
+			return Produce(areas, offset, grid.Size, cb);
 		}
 		/// <summary>
 		/// The time items shown, then their rows.
@@ -127,7 +133,7 @@ namespace MelriLia.GTP
 				}
 			}
 			items.AddRange(rows);
-			return Produce(items, offset, cb);
+			return Produce(items, offset, gantt.TimeItemArea.Size, cb);
 		}
 		/// <summary>
 		/// The map element with one rectangle area per map area.
