@@ -249,7 +249,14 @@ namespace MelriLia.GTP
 					Cell c = r.GridNode.GetCell(i);
 					Rectangle cr = new Rectangle(Columns.Left(i), rowRect.Y, Columns[i].Width, rowRect.Height);
 					c.Content.LimitRect = cr;
-					DrawCell(g, c, cr, i == 0 ? r.GridNode.SubLevel * 12 : 0);
+					int indent = i == 0 ? r.GridNode.SubLevel * 12 : 0;
+					if (i == 0 && r.GridNode.SubNodes.Count > 0)
+					{
+						g.DrawRectangle(Pens.Gray, indent + 2, cr.Y + cr.Height / 2 - 4, 8, 8);
+						g.DrawLine(Pens.Black, indent + 4, cr.Y + cr.Height / 2, indent + 8, cr.Y + cr.Height / 2);
+						indent += 12;
+					}
+					DrawCell(g, c, cr, indent);
 					g.DrawRectangle(linePen, cr.X, cr.Y, cr.Width - 1, cr.Height - 1);
 				}
 				bottom = rowRect.Bottom;
