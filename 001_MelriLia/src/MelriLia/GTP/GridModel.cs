@@ -99,7 +99,7 @@ namespace MelriLia.GTP
 		internal void StructureChanged()
 		{
 			rows = null;
-			if (focusedCell != null && focusedCell.Node.GridStructure != this)
+			if (focusedCell != null && focusedCell.Node != null && !Rows.Contains(focusedCell.Node))
 				focusedCell = null;
 			grid.Gantt.StructureChanged();
 		}
