@@ -78,7 +78,7 @@ namespace GanttTests
 			InstalledDaysAgo(31);
 		}
 
-		[Fact(Skip = "Mono 6.8 from Debian 12 does not hand a URL to xdg-open: Process.Start fails with 'Cannot find the specified file'")]
+		[Fact(Skip = "Mono 6.8 from Debian 12 finds xdg-open but never starts it (ShellExecuteEx_internal keeps the first try's failure): Process.Start fails with 'Cannot find the specified file'")]
 		public void R3_TheLinkHandsTheProductPageToTheDesktopOpener()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "opener" + Guid.NewGuid().ToString("N"));
