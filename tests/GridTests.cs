@@ -37,7 +37,7 @@ namespace GanttTests
 				Rectangle other = g.Grid.RootNodes[2].GetCell(3).CellRect;
 				Assert.NotEqual(SystemColors.Highlight.ToArgb(), GanttWindow.Shot(g.Grid).GetPixel(other.X + 40, other.Y + 5).ToArgb());
 				w.Press("button2_Click");
-				Click(g, 2, 1, 1);
+				Click(g, 2, 0, 1);
 				Assert.Equal(SystemColors.Highlight.ToArgb(), GanttWindow.Shot(g.Grid).GetPixel(other.X + 40, other.Y + 5).ToArgb());
 				w.Press("button4_Click");
 				Assert.NotEqual(SystemColors.Highlight.ToArgb(), GanttWindow.Shot(g.Grid).GetPixel(other.X + 40, other.Y + 5).ToArgb());
@@ -82,12 +82,11 @@ namespace GanttTests
 
 				GridStructure s = g.Grid.GridStructure;
 				Ui.Call(s, "Select", s.RootNodes[501].GetCell(0), true);
-				Assert.Equal(1, Selected(g, far));
-				((CheckBox)w.Field("checkBoxMultiSGrid")).Checked = true;
-				w.Press("checkBoxMultiSGrid_CheckedChanged");
+				Assert.Equal(2, Selected(g, far));
+				((CheckBox)w.Field("checkBoxMultiSGrid")).Checked = false;
 				Ui.Call(s, "Select", far, false);
 				Ui.Call(s, "Select", s.RootNodes[501].GetCell(0), true);
-				Assert.Equal(2, Selected(g, far));
+				Assert.Equal(1, Selected(g, far));
 			}
 		}
 		/// <summary>
@@ -159,6 +158,38 @@ namespace GanttTests
 			CancelEventArgs e = new CancelEventArgs();
 			Ui.Call(w.Form, "contextMenuStrip1_Opening", w.Field("contextMenuStrip1"), e);
 			return !e.Cancel;
+		}
+
+		/// <summary>
+		/// Presses on a cell of the first column with the given click count; says whether the form's box showed.
+		/// </summary>
+		static bool Box(Gantt g, int row, int clicks)
+		{
+			bool shown = false;
+			Timer t = Ui.WhenShown<Form>("MessageBoxForm", delegate(Form f)
+			{
+				shown = true;
+				f.Close();
+			});
+			Click(g, row, 0, clicks);
+			t.Dispose();
+			return shown;
+		}
+
+		[Fact]
+		public void G10_AfterTheDoubleClickBoxAPressWithClicksLeftAtTwoIsOneClick()
+		{
+			using (GanttWindow w = new GanttWindow())
+			{
+				Gantt g = w.Gantt;
+				Click(g, 1, 0, 1);
+				Assert.True(Box(g, 1, 2));
+				Assert.False(Box(g, 4, 2));
+				Assert.Same(g.Grid.RootNodes[4].GetCell(0), g.Grid.GridStructure.FocusedCell);
+				Assert.Null(g.Grid.CurrentEditor);
+				Assert.True(Box(g, 4, 2));
+				Assert.IsType<TextBox>(g.Grid.CurrentEditor);
+			}
 		}
 
 		[Fact]

@@ -111,6 +111,9 @@ namespace MelriLia.GTP
 		private Cell editCell;
 		private Cell customEditCell;
 		private Cell pendingEdit;
+		private Cell lastDownCell;
+		private Point lastDownPoint;
+		private int lastDownTime;
 
 		public event CustomCellEventHandler OnCustomCellDraw;
 		public event EditCellHandler OnBeforeEditCell;
@@ -343,11 +346,22 @@ namespace MelriLia.GTP
 			return h;
 		}
 
+		/// <summary>
+		/// The grid judges a double-click itself: a second left press on the same cell, soon and near
+		/// enough; the args handed on say 1 or 2 clicks accordingly.
+		/// </summary>
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
+			Cell c = gridStructure.CellFromXY(e.X, e.Y);
+			Size near = SystemInformation.DoubleClickSize;
+			bool dbl = c != null && c == lastDownCell && e.Button == MouseButtons.Left && Environment.TickCount - lastDownTime <= SystemInformation.DoubleClickTime
+				&& Math.Abs(e.X - lastDownPoint.X) <= near.Width / 2 && Math.Abs(e.Y - lastDownPoint.Y) <= near.Height / 2;
+			lastDownCell = dbl || e.Button != MouseButtons.Left ? null : c;
+			lastDownPoint = e.Location;
+			lastDownTime = Environment.TickCount;
+			e = new MouseEventArgs(e.Button, dbl ? 2 : 1, e.X, e.Y, e.Delta);
 			base.OnMouseDown(e);
 			Focus();
-			Cell c = gridStructure.CellFromXY(e.X, e.Y);
 			if (c != null && c.CellType == CellType.Custom && c == gridStructure.FocusedCell)
 			{
 				customEditCell = c;

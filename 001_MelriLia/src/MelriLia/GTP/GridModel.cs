@@ -25,7 +25,7 @@ namespace MelriLia.GTP
 		private GridColumns columns;
 		private Cell focusedCell;
 		private ArrayList selected = new ArrayList();
-		private bool multiSelect = false;
+		private bool multiSelect = true;
 		private bool rowSelect = false;
 		private ArrayList rows;
 
