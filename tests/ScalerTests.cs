@@ -39,9 +39,12 @@ namespace GanttTests
 				Assert.Equal(start.AddTicks((long)(span.Ticks * 100.0 / ds.Width)).Date, ds.StartTime.Date);
 
 				Mouse(ds, "OnMouseWheel", ds.Width / 2, 30, 120);
-				Assert.True(ds.StopTime - ds.StartTime < span);
+				TimeSpan zoomed = ds.StopTime - ds.StartTime;
+				Assert.True(zoomed < span);
+				int width = ds.Width;
 				w.Gantt.Width += 100;
-				Assert.True(ds.StopTime - ds.StartTime < span);
+				Assert.NotEqual(width, ds.Width);
+				Assert.Equal(zoomed, ds.StopTime - ds.StartTime);
 			}
 		}
 
@@ -53,6 +56,13 @@ namespace GanttTests
 				DateScaler ds = w.Gantt.DateScaler;
 				w.Press("buttonSetUpBiggerJumpOnTimeScroll_Click");
 				DateTime start = ds.StartTime;
+				Mouse(ds, "OnMouseDown", 300, 30, 0);
+				for (int x = 290; x >= 250; x -= 10)
+					Mouse(ds, "OnMouseMove", x, 30, 0);
+				Mouse(ds, "OnMouseUp", 250, 30, 0);
+				Assert.InRange(ds.TimeToPixel(start), -203, -197);
+
+				start = ds.StartTime;
 				Mouse(ds, "OnMouseDown", ds.Width - 5, 5, 0);
 				Assert.Equal(start.AddDays(4), ds.StartTime);
 

@@ -31,8 +31,7 @@ namespace MelriLia.GTP
 
 	public enum ResizingType
 	{
-		KeepSpan,
-		KeepScale
+		KeepSpan
 	}
 
 	public enum FishEyeMagnification
@@ -102,9 +101,6 @@ namespace MelriLia.GTP
 		private object backwardPan = new object();
 		private object forwardPan = new object();
 		private int dragX = -1;
-		private long dragStart;
-		private long dragStop;
-		private int oldLength;
 		internal int printLength = 0;
 
 		public event BeforeScaleOrSpanChangeEventHandler OnBeforeScaleOrSpanChange;
@@ -174,7 +170,7 @@ namespace MelriLia.GTP
 			set { startOfWeek = value; gantt.RefreshAll(); }
 		}
 		/// <summary>
-		/// KeepSpan: a resized chart keeps its span; KeepScale: it keeps its pixels per hour.
+		/// KeepSpan: a resized chart keeps its span.
 		/// </summary>
 		public ResizingType ResizeType
 		{
@@ -530,15 +526,16 @@ namespace MelriLia.GTP
 			else
 			{
 				dragX = Along(e);
-				dragStart = Effective(startTime);
-				dragStop = Effective(stopTime);
 			}
 		}
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			base.OnMouseMove(e);
 			if (dragX >= 0 && e.Button == MouseButtons.Left)
-				PanPixels(dragStart, dragStop, Along(e) - dragX);
+			{
+				PanPixels(Effective(startTime), Effective(stopTime), Along(e) - dragX);
+				dragX = Along(e);
+			}
 		}
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
@@ -556,13 +553,6 @@ namespace MelriLia.GTP
 		}
 		protected override void OnResize(EventArgs e)
 		{
-			int len = AxisLength;
-			if (resizeType == ResizingType.KeepScale && oldLength > 0 && len > 0)
-			{
-				long s = Effective(startTime);
-				stopTime = FromEffective(s + (Effective(stopTime) - s) * len / oldLength);
-			}
-			oldLength = len;
 			base.OnResize(e);
 			gantt.RefreshAll();
 		}

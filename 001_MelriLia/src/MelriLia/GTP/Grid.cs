@@ -308,6 +308,8 @@ namespace MelriLia.GTP
 
 		internal static void DrawText(Graphics g, string s, Font f, Brush b, Rectangle r, StringAlignment horz)
 		{
+			if (r.Width <= 4 || r.Height <= 0)
+				return;
 			StringFormat sf = new StringFormat();
 			sf.Alignment = horz;
 			sf.LineAlignment = StringAlignment.Center;
