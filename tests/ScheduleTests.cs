@@ -34,6 +34,13 @@ namespace GanttTests
 				Assert.True(ti.Start > start.AddHours(12));
 				Assert.Equal("I was Moved", ti.TimeItemTexts[0].Text);
 
+				g.DateScaler.TimeSpanSet(ti.Start, ti.Start.AddDays(30));
+				Bitmap b = GanttWindow.Shot(g);
+				int y = 0;
+				while (y < b.Height && b.GetPixel(g.TimeItemArea.Left + p.X, y).ToArgb() != Color.GreenYellow.ToArgb())
+					y++;
+				Assert.InRange(y - g.DateScaler.Top - g.DateScaler.TimeToPixel(ti.Start), 0, 2);
+
 				((CheckBox)w.Field("checkBoxScheduleMode")).Checked = false;
 				w.Press("checkBoxScheduleMode_CheckedChanged");
 				Assert.True(g.Grid.Visible);

@@ -429,6 +429,8 @@ namespace MelriLia.GTP
 			grid.Invalidate();
 			dateScaler.Invalidate();
 			timeItemArea.Invalidate();
+			if (scheduleMode)
+				Invalidate(new Rectangle(0, 0, Width, grid.PlainRowHeight));
 		}
 		internal void Painted()
 		{
@@ -520,6 +522,22 @@ namespace MelriLia.GTP
 			return h;
 		}
 
+		/// <summary>
+		/// In schedule mode the rows' headers have a band of their own: scaler and chart start below it.
+		/// </summary>
+		public override Rectangle DisplayRectangle
+		{
+			get
+			{
+				Rectangle r = base.DisplayRectangle;
+				if (scheduleMode)
+				{
+					r.Y += grid.PlainRowHeight;
+					r.Height -= grid.PlainRowHeight;
+				}
+				return r;
+			}
+		}
 		/// <summary>
 		/// In schedule mode time runs down and rows across: a rectangle of the Gantt view turned.
 		/// </summary>

@@ -76,7 +76,8 @@ namespace MelriLia.GTP
 		}
 
 		/// <summary>
-		/// Draws the parts where they stand, so that a bitmap of the Gantt alone shows them.
+		/// Draws the parts where they stand, so that a bitmap of the Gantt alone shows them, and in
+		/// schedule mode the rows' headers in their band over the chart.
 		/// </summary>
 		protected override void OnPaint(PaintEventArgs e)
 		{
@@ -92,6 +93,18 @@ namespace MelriLia.GTP
 				e.Graphics.Clear(part.BackColor);
 				part.Draw(e.Graphics, part.Size);
 				e.Graphics.Restore(st);
+			}
+			if (!scheduleMode)
+				return;
+			Graphics g = e.Graphics;
+			g.SetClip(new Rectangle(timeItemArea.Left, 0, timeItemArea.Width, grid.PlainRowHeight));
+			foreach (GanttRow row in LayoutRows())
+			{
+				Rectangle h = new Rectangle(timeItemArea.Left + row.top, 0, row.height, grid.PlainRowHeight);
+				g.FillRectangle(SystemBrushes.Control, h);
+				ControlPaint.DrawBorder3D(g, h, Border3DStyle.Etched);
+				object v = row.GridNode.GridStructure.Columns.Count > 0 ? row.GridNode.GetCell(0).Content.Value : null;
+				Grid.DrawText(g, v == null ? "" : v.ToString(), Font, Brushes.Black, h, StringAlignment.Center);
 			}
 		}
 

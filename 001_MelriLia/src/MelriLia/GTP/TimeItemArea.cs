@@ -40,20 +40,8 @@ namespace MelriLia.GTP
 		{
 			gantt.Painted();
 			Rectangle r = gantt.Turn(new Rectangle(Point.Empty, aSize));
-			ArrayList rows = gantt.LayoutRows();
-			PaintTo(g, r.Width, r.Height, rows);
+			PaintTo(g, r.Width, r.Height, gantt.LayoutRows());
 			PaintDrag(g, r.Width);
-			if (gantt.ScheduleMode)
-			{
-				foreach (GanttRow row in rows)
-				{
-					Rectangle h = new Rectangle(row.top, 0, row.height, gantt.Grid.PlainRowHeight);
-					g.FillRectangle(SystemBrushes.Control, h);
-					ControlPaint.DrawBorder3D(g, h, Border3DStyle.Etched);
-					object v = row.GridNode.GridStructure.Columns.Count > 0 ? row.GridNode.GetCell(0).Content.Value : null;
-					Grid.DrawText(g, v == null ? "" : v.ToString(), Font, Brushes.Black, h, StringAlignment.Center);
-				}
-			}
 		}
 
 		/// <summary>
