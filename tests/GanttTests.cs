@@ -117,6 +117,22 @@ namespace GanttTests
 		}
 
 		[Fact]
+		public void G7_APageDownTheRowScrollBarSkipsNoRow()
+		{
+			using (GanttWindow w = new GanttWindow())
+			{
+				w.Press("buttonLoadALot_Click");
+				VScrollBar sb = w.Gantt.Grid.ScrollbarNodes;
+				for (int page = 0; page < 3; page++)
+				{
+					Rectangle last = w.Gantt.Grid.RootNodes[sb.Value + sb.LargeChange - 1].GetCell(0).CellRect;
+					Assert.True(last.Height > 0 && last.Bottom <= w.Gantt.Grid.Height);
+					sb.Value += sb.LargeChange;
+				}
+			}
+		}
+
+		[Fact]
 		public void G2_RowsClearAndCalendarButtons()
 		{
 			using (GanttWindow w = new GanttWindow())

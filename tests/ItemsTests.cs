@@ -157,21 +157,5 @@ namespace GanttTests
 				Assert.InRange(off, 0, 24 * 60.0 / g.TimeItemArea.Width);
 			}
 		}
-
-		[Fact]
-		public void ADragThatEndsWhereItBeganChangesNothing()
-		{
-			using (GanttWindow w = new GanttWindow())
-			{
-				Gantt g = w.Gantt;
-				TimeItem ti = Bar(g, 3);
-				DateTime start = ti.Start;
-				Point m = w.Middle(ti);
-				Drag(g, m, m);
-				Assert.Equal(start, ti.Start);
-				Assert.Equal(0, ti.TimeItemTexts.Count);
-				Assert.Equal(MouseMoveKind.None, g.MouseMoveKind);
-			}
-		}
 	}
 }

@@ -437,14 +437,18 @@ namespace MelriLia.GTP
 			refreshPending = false;
 		}
 		/// <summary>
-		/// Nodes were added or removed: the row scroll bar follows.
+		/// Nodes were added or removed, or the rows scrolled: the row scroll bar follows; a page is
+		/// the rows shown whole, by their real heights.
 		/// </summary>
 		internal void StructureChanged()
 		{
 			int count = grid.GridStructure.Rows.Count;
 			VScrollBar sb = grid.ScrollbarNodes;
-			sb.LargeChange = Math.Max(1, RowsArea / Math.Max(1, grid.PlainRowHeight));
-			sb.Maximum = Math.Max(0, count - 1 + sb.LargeChange - 1);
+			int page = Math.Max(1, LayoutRows(sb.Value, RowsArea, true).Count);
+			// widened first, so that changing LargeChange does not clamp the Value
+			sb.Maximum = Math.Max(0, count - 1 + Math.Max(page, sb.LargeChange) - 1);
+			sb.LargeChange = page;
+			sb.Maximum = Math.Max(0, count - 1 + page - 1);
 			if (sb.Value > Math.Max(0, count - 1))
 				sb.Value = Math.Max(0, count - 1);
 			RefreshAll();

@@ -219,7 +219,7 @@ namespace MelriLia.GTP
 		private void ScrollbarNodes_ValueChanged(object sender, EventArgs e)
 		{
 			EndEdit(true);
-			gantt.RefreshAll();
+			gantt.StructureChanged();
 		}
 
 		internal override void Draw(Graphics g, Size aSize)
