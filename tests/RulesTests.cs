@@ -115,6 +115,27 @@ namespace GanttTests
 			}
 		}
 
+		[Fact]
+		public void TimeThatTwoEntriesBlockCountsOnce()
+		{
+			Layer layer;
+			Calendar cal;
+			using (Gantt g = NewGantt(out layer, out cal))
+			{
+				DateTime d = new DateTime(2026, 1, 5);
+				cal.CalendarEntries.Add(Entry(d, 48, TimeSpan.Zero));
+				cal.CalendarEntries.Add(Entry(d.AddDays(1), 48, TimeSpan.Zero));
+				g.OnTimeItem_StartMovedIntoBlockedTime += new TimeItemEvent(Refuse);
+				g.TimeItemLayouts[0].BlockedTimeCalculatedStop = true;
+				TimeItem ti = layer.AddNewTimeItem();
+				ti.Start = d.AddHours(1);
+				ti.Stop = d.AddDays(5);
+				g.CheckIfStartInBlockedTime(ti);
+				Assert.Equal(d.AddDays(3), ti.Start);
+				Assert.Equal(d.AddDays(5), ti.Stop);
+			}
+		}
+
 		int collisions;
 		void Count(Gantt aGantt, CollisionDetectEventArgs e)
 		{

@@ -746,17 +746,35 @@ namespace MelriLia.GTP
 			}
 			aItem.Stop = stop;
 		}
+		/// <summary>
+		/// The time from from to to outside the calendar's entries; time that several entries
+		/// cover counts once.
+		/// </summary>
 		private static TimeSpan Unblocked(Calendar cal, DateTime from, DateTime to)
 		{
-			TimeSpan ret = to - from;
+			ArrayList starts = new ArrayList();
+			ArrayList stops = new ArrayList();
 			for (int i = 0; i < cal.CalendarEntries.Count; i++)
 			{
 				ArrayList occ = cal.CalendarEntries[i].Occurrences(from, to);
 				for (int j = 0; j < occ.Count; j += 2)
 				{
-					DateTime s = (DateTime)occ[j] < from ? from : (DateTime)occ[j];
-					DateTime t = (DateTime)occ[j + 1] > to ? to : (DateTime)occ[j + 1];
-					ret -= t - s;
+					starts.Add((DateTime)occ[j] < from ? from : (DateTime)occ[j]);
+					stops.Add((DateTime)occ[j + 1] > to ? to : (DateTime)occ[j + 1]);
+				}
+			}
+			DateTime[] s = (DateTime[])starts.ToArray(typeof(DateTime));
+			DateTime[] t = (DateTime[])stops.ToArray(typeof(DateTime));
+			Array.Sort(s, t);
+			TimeSpan ret = to - from;
+			DateTime reached = from;
+			for (int i = 0; i < s.Length; i++)
+			{
+				DateTime a = s[i] > reached ? s[i] : reached;
+				if (t[i] > a)
+				{
+					ret -= t[i] - a;
+					reached = t[i];
 				}
 			}
 			return ret;
