@@ -82,7 +82,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void BlockedTimeRepeatsAllowsAndKeepsLengths()
+		public void BlockedTimeRepeatsAllowsAndKeepsLengthsCountingOverlapsOnce()
 		{
 			Layer layer;
 			Calendar cal;
@@ -112,27 +112,13 @@ namespace GanttTests
 				ti.Start = d.AddDays(9).AddHours(1);
 				g.CheckIfStartInBlockedTime(ti);
 				Assert.Equal(d.AddDays(9).AddHours(1), ti.Start);
-			}
-		}
 
-		[Fact]
-		public void TimeThatTwoEntriesBlockCountsOnce()
-		{
-			Layer layer;
-			Calendar cal;
-			using (Gantt g = NewGantt(out layer, out cal))
-			{
-				DateTime d = new DateTime(2026, 1, 5);
-				cal.CalendarEntries.Add(Entry(d, 48, TimeSpan.Zero));
-				cal.CalendarEntries.Add(Entry(d.AddDays(1), 48, TimeSpan.Zero));
-				g.OnTimeItem_StartMovedIntoBlockedTime += new TimeItemEvent(Refuse);
-				g.TimeItemLayouts[0].BlockedTimeCalculatedStop = true;
-				TimeItem ti = layer.AddNewTimeItem();
-				ti.Start = d.AddHours(1);
-				ti.Stop = d.AddDays(5);
+				cal.CalendarEntries.Add(Entry(d.AddDays(13), 48, TimeSpan.Zero));
+				ti.Start = d.AddDays(13).AddHours(1);
+				ti.Stop = d.AddDays(18);
 				g.CheckIfStartInBlockedTime(ti);
-				Assert.Equal(d.AddDays(3), ti.Start);
-				Assert.Equal(d.AddDays(5), ti.Stop);
+				Assert.Equal(d.AddDays(15), ti.Start);
+				Assert.Equal(d.AddDays(18), ti.Stop);
 			}
 		}
 
