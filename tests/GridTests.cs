@@ -161,7 +161,8 @@ namespace GanttTests
 		}
 
 		/// <summary>
-		/// Presses on a cell of the first column with the given click count; says whether the form's box showed.
+		/// Presses on a cell of the first column with the given click count, as the window gives it while
+		/// the form's box takes the release; says whether the box showed.
 		/// </summary>
 		static bool Box(Gantt g, int row, int clicks)
 		{
@@ -171,7 +172,8 @@ namespace GanttTests
 				shown = true;
 				f.Close();
 			});
-			Click(g, row, 0, clicks);
+			Rectangle r = g.Grid.RootNodes[row].GetCell(0).CellRect;
+			Ui.Call(g.Grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, clicks, r.X + 3, r.Y + 3, 0));
 			t.Dispose();
 			return shown;
 		}
@@ -185,10 +187,10 @@ namespace GanttTests
 				Click(g, 1, 0, 1);
 				Assert.True(Box(g, 1, 2));
 				Assert.False(Box(g, 4, 2));
+				Ui.Call(g.Grid, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
 				Assert.Same(g.Grid.RootNodes[4].GetCell(0), g.Grid.GridStructure.FocusedCell);
 				Assert.Null(g.Grid.CurrentEditor);
 				Assert.True(Box(g, 4, 2));
-				Assert.IsType<TextBox>(g.Grid.CurrentEditor);
 			}
 		}
 

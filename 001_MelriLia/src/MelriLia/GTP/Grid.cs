@@ -359,6 +359,7 @@ namespace MelriLia.GTP
 			bool dbl = c != null && c == lastDownCell && e.Button == MouseButtons.Left && Environment.TickCount - lastDownTime <= SystemInformation.DoubleClickTime
 				&& Math.Abs(e.X - lastDownPoint.X) <= near.Width / 2 && Math.Abs(e.Y - lastDownPoint.Y) <= near.Height / 2;
 			lastDownCell = dbl || e.Button != MouseButtons.Left ? null : c;
+			pendingEdit = null;
 			lastDownPoint = e.Location;
 			lastDownTime = Environment.TickCount;
 			e = new MouseEventArgs(e.Button, dbl ? 2 : 1, e.X, e.Y, e.Delta);
