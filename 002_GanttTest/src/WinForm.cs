@@ -1148,7 +1148,7 @@ namespace GanttTest
 			}
 			catch(Exception exc)
 			{
-				MessageBox.Show("An error occurred while printing", exc.ToString());
+				MessageBox.Show(exc.ToString(), "An error occurred while printing");
 			}
 		}
 		
@@ -1543,7 +1543,7 @@ namespace GanttTest
 			}
 			catch(Exception exc)
 			{
-				MessageBox.Show("An error occurred while printing", exc.ToString());
+				MessageBox.Show(exc.ToString(), "An error occurred while printing");
 			}
 		}
 
@@ -1570,10 +1570,11 @@ namespace GanttTest
 					// Each retry enlarges the area by 5%. PrintEnd and PrintInit restart the print
 					// state so every measuring pass begins afresh.
 					clipRect.Height = (int) (clipRect.Height*1.05)  ;
-					ev.Graphics.PageScale = (float)(ev.Graphics.PageScale * 1/1.05) ;
 					gantt1.PrintInit(null);
 				}
 			} 
+			g.Dispose();
+			bmp.Dispose();
 
 			// Fits the grown clip into the printable height. With MarginBounds.Bottom at 1000 the
 			// clip starts 880 high (20 to 900). After one retry it is 924 high, giving a scale of
@@ -1596,7 +1597,7 @@ namespace GanttTest
 			if (e.Cell.Content.Value != null) 
 				i = (int) e.Cell.Content.Value;
 			
-			e.G.DrawString((i.ToString()+" Custom"), aGrid.Font , new SolidBrush(Color.Firebrick) ,e.DrawRect.Location );
+			e.G.DrawString((i.ToString()+" Custom"), aGrid.Font , Brushes.Firebrick ,e.DrawRect.Location );
 								
 		}
 		private void gantt1_OnGridCustomCellEndEdit(Grid aGrid, CustomCellEventArgs e)
@@ -1685,7 +1686,7 @@ namespace GanttTest
 			}
 			catch(Exception exc)
 			{
-				MessageBox.Show("An error occurred while printing", exc.ToString());
+				MessageBox.Show(exc.ToString(), "An error occurred while printing");
 			}
 		}
 
@@ -1769,11 +1770,11 @@ namespace GanttTest
 				//Create an XmlSerializer instance
 				XmlSerializer serializer = new XmlSerializer(typeof(Gantt), xmlOverrides);
 				// The folder must exist. A missing one throws here and is caught below.
-				System.IO.StreamWriter fileWriter = new System.IO.StreamWriter(@"c:\temp\GanttAsXML.xml");
-
-				//Serialize the gantt, and close the TextWriter
-				serializer.Serialize(fileWriter, gantt1);
-				fileWriter.Close();
+				using (System.IO.StreamWriter fileWriter = new System.IO.StreamWriter(@"c:\temp\GanttAsXML.xml"))
+				{
+					//Serialize the gantt; leaving the block closes the TextWriter
+					serializer.Serialize(fileWriter, gantt1);
+				}
 			}
 			catch(Exception ex)
 			{
@@ -1791,9 +1792,12 @@ namespace GanttTest
 			Rectangle clipRect= Rectangle.FromLTRB(0,0, gantt1.Width , gantt1.Height);
 			gantt1.DrawToBitmap(bmp, Rectangle.FromLTRB(0,0, gantt1.Width , gantt1.Height));
 
-			gantt1.Grid.DrawToBitmap(bmp, Rectangle.FromLTRB(gantt1.Grid.Location.X ,
+			gantt1.Grid.DrawToBitmap(bmp, new Rectangle(gantt1.Grid.Location.X ,
 				gantt1.Grid.Location.Y  , gantt1.Grid.Width , gantt1.Grid.Height));
+			gr.Dispose();
 
+			if (pictureBoxImageMaps.Image != null)
+				pictureBoxImageMaps.Image.Dispose();
 			pictureBoxImageMaps.Image=bmp;
 
 
@@ -1961,6 +1965,7 @@ namespace GanttTest
 
 		private void buttonSetUpBiggerJumpOnTimeScroll_Click(object sender, System.EventArgs e)
 		{
+			gantt1.DateScaler.OnBeforeScaleOrSpanChange -=new BeforeScaleOrSpanChangeEventHandler(DateScaler_OnBeforeScaleOrSpanChange);
 			gantt1.DateScaler.OnBeforeScaleOrSpanChange +=new BeforeScaleOrSpanChangeEventHandler(DateScaler_OnBeforeScaleOrSpanChange);
 
 		}
@@ -2039,6 +2044,7 @@ namespace GanttTest
 			p.AddEllipse(e.Rect);
 			
 			e.BoundingRegion = new Region(p);
+			p.Dispose();
 		}
 
 		private void gantt1_OnTimeItem_UserDraw(Gantt aGantt, TimeItemEventArgs e)
@@ -2046,8 +2052,9 @@ namespace GanttTest
 			GraphicsPath p = new GraphicsPath();
 			p.AddEllipse(e.Rect);
 
-			e.G.FillPath(new SolidBrush(Color.White), p);
-			e.G.DrawPath(new Pen(Color.Blue) , p);
+			e.G.FillPath(Brushes.White, p);
+			e.G.DrawPath(Pens.Blue , p);
+			p.Dispose();
 
 			string s = "Notice how\r\nclicks in the corners\r\nare ignored" ;
 			SizeF sf = e.G.MeasureString(s , gantt1.Font);
@@ -2056,12 +2063,13 @@ namespace GanttTest
 			Point ptTest = new Point((int)(e.Rect.Left+Math.Round(e.Rect.Width/2.0,0)-Math.Round(sf.Width/2)),
 				(int)(e.Rect.Top+Math.Round(e.Rect.Height/2.0,0)-Math.Round(sf.Height/2)));
 		
-			e.G.DrawString(s,gantt1.Font,new SolidBrush(Color.Red),ptTest);
+			e.G.DrawString(s,gantt1.Font,Brushes.Red,ptTest);
 			
 		}
 
 		private void buttonQuantifyMovement_Click(object sender, System.EventArgs e)
 		{
+			gantt1.OnTimeItem_Hoover -=new TimeItemEvent(gantt1_OnTimeItem_Hoover_ForQuantifyTest);
 			gantt1.OnTimeItem_Hoover +=new TimeItemEvent(gantt1_OnTimeItem_Hoover_ForQuantifyTest);
 			
 			GridNode gn = new GridNode();
@@ -2172,7 +2180,7 @@ namespace GanttTest
 
 		private void Grid_OnCustomCellDraw(Grid aGrid, CustomCellEventArgs e)
 		{
-			e.G.DrawEllipse(new Pen(Color.Red) , e.DrawRect);
+			e.G.DrawEllipse(Pens.Red , e.DrawRect);
 		}
 
 		private void Grid_OnCellTypeChoose(Grid grid, CellTypeChooseEventArgs cellTypeChoose)
@@ -2202,8 +2210,8 @@ namespace GanttTest
 				Rectangle r = e.DrawRect;
 				int width = aGrid.Columns[aGrid.Columns.Count-1].ColumnCell.CellRect.Left ;
 				r.Width = Math.Max(width ,aGrid.Width);
-				e.G.DrawEllipse(new Pen(Color.Red) , r);
-				e.G.FillEllipse(new SolidBrush(Color.Red) , r);
+				e.G.DrawEllipse(Pens.Red , r);
+				e.G.FillEllipse(Brushes.Red , r);
 			}
 		}
 
