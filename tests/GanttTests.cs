@@ -215,7 +215,7 @@ namespace GanttTests
 				TimeItemText tt = new TimeItemText();
 				tt.Text = "before";
 				ti.TimeItemTexts.Add(tt);
-				w.Press("buttonCulteIteration_Click");
+				w.Press("buttonCompleteIteration_Click");
 				Assert.Equal(">>", tt.Text);
 
 				((TextBox)w.Field("textBoxGotoRow")).Text = "6";

@@ -817,7 +817,7 @@ namespace GanttTest
 			this.buttonCompleteIteration.Size = new System.Drawing.Size(144, 23);
 			this.buttonCompleteIteration.TabIndex = 0;
 			this.buttonCompleteIteration.Text = "CompleteIteration";
-			this.buttonCompleteIteration.Click += new System.EventHandler(this.buttonCulteIteration_Click);
+			this.buttonCompleteIteration.Click += new System.EventHandler(this.buttonCompleteIteration_Click);
 			// 
 			// tabPage7
 			// 
@@ -1167,7 +1167,7 @@ namespace GanttTest
 			
 			bool moreDates = false ;
 
-			Rectangle clipRect = Rectangle.FromLTRB(20, 20 , (int) ev.MarginBounds.Right-20,(int) ev.MarginBounds.Bottom-100 );
+			Rectangle clipRect = Rectangle.FromLTRB(20, 20 , ev.MarginBounds.Right-20, ev.MarginBounds.Bottom-100 );
 			if (firstInx) 
 			{	
 				gantt1.PrintPage(ev.Graphics, clipRect, 100, 50, false , ref moreDates , true);
@@ -1370,7 +1370,7 @@ namespace GanttTest
 
 		}
 
-		private void buttonCulteIteration_Click(object sender, System.EventArgs e)
+		private void buttonCompleteIteration_Click(object sender, System.EventArgs e)
 		{
 			for (int i=0; i < gantt1.Grid.RootNodes.Count ; i ++ ) 
 			{
@@ -1553,7 +1553,7 @@ namespace GanttTest
 		/// </summary>
 		private void pd_PrintPage_EverythingInOneOnePageNoMatterWhat(object sender, PrintPageEventArgs ev)
 		{
-			Rectangle clipRect = Rectangle.FromLTRB(20, 20 , (int) ev.MarginBounds.Right-20,(int) ev.MarginBounds.Bottom-100 );
+			Rectangle clipRect = Rectangle.FromLTRB(20, 20 , ev.MarginBounds.Right-20, ev.MarginBounds.Bottom-100 );
 
 			Bitmap bmp = new Bitmap(10,10);
 			Graphics g = Graphics.FromImage(bmp);
@@ -1579,7 +1579,7 @@ namespace GanttTest
 			// Fits the grown clip into the printable height. With MarginBounds.Bottom at 1000 the
 			// clip starts 880 high (20 to 900). After one retry it is 924 high, giving a scale of
 			// 900/924, about 0.97.
-			float scale = ((float)(ev.MarginBounds.Bottom-100)/(float)clipRect.Height) ;
+			float scale = ((float)(ev.MarginBounds.Bottom-100)/clipRect.Height) ;
 			ev.Graphics.ScaleTransform(scale , scale );
 
 			// The measuring passes used up the print state, so it is started again before the real
@@ -1787,7 +1787,7 @@ namespace GanttTest
 
 		private void buttonTestImageMaps_Click(object sender, System.EventArgs e)
 		{
-			Bitmap bmp = new Bitmap((int)gantt1.Width , (int)gantt1.Height );
+			Bitmap bmp = new Bitmap(gantt1.Width , gantt1.Height );
 			Graphics gr = Graphics.FromImage(bmp);
 			Rectangle clipRect= Rectangle.FromLTRB(0,0, gantt1.Width , gantt1.Height);
 			gantt1.DrawToBitmap(bmp, Rectangle.FromLTRB(0,0, gantt1.Width , gantt1.Height));
