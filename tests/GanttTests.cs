@@ -68,7 +68,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G1_StartUpChart()
+		public void StartUpChart()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -99,7 +99,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_LoadALotStaysUsable()
+		public void LoadALotStaysUsable()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -117,7 +117,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_APageDownTheRowScrollBarSkipsNoRow()
+		public void APageDownTheRowScrollBarSkipsNoRow()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -133,7 +133,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_RowsClearAndCalendarButtons()
+		public void RowsClearAndCalendarButtons()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -166,7 +166,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G3_APropertyChangedInThePropertyGridRedraws()
+		public void APropertyChangedInThePropertyGridRedraws()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -178,7 +178,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G4_AddAndRemoveRemovesTheLastRowOrNothing()
+		public void AddAndRemoveRemovesTheLastRowOrNothing()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -193,7 +193,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G5_TimeItemsSampleAndALot()
+		public void TimeItemsSampleAndALot()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -206,7 +206,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_CompleteIterationGotoRowAndAutoResize()
+		public void CompleteIterationGotoRowAndAutoResize()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -231,7 +231,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_DrawLayersCustomHeadAndSizeOverride()
+		public void DrawLayersCustomHeadAndSizeOverride()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{

@@ -26,7 +26,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_Button2SelectsWholeRows()
+		public void Button2SelectsWholeRows()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -45,7 +45,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_StartEditKeepsOnEnterAndDropsOnEscape()
+		public void StartEditKeepsOnEnterAndDropsOnEscape()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -67,7 +67,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_MakeSureFocusedCellVisibleAndMultiSelect()
+		public void MakeSureFocusedCellVisibleAndMultiSelect()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -102,7 +102,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G10_CellEditorsCustomEditDoubleClickAndMenu()
+		public void CellEditorsCustomEditDoubleClickAndMenu()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -179,7 +179,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G10_AfterTheDoubleClickBoxAPressWithClicksLeftAtTwoIsOneClick()
+		public void AfterTheDoubleClickBoxAPressWithClicksLeftAtTwoIsOneClick()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{

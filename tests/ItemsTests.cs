@@ -32,7 +32,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G9_ClickSelectsDragMovesAndChangesRowDoubleClickAddsText()
+		public void ClickSelectsDragMovesAndChangesRowDoubleClickAddsText()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -65,7 +65,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G9_EdgesResizeAndG6_EventsAreWritten()
+		public void EdgesResizeAndEventsAreWritten()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -100,7 +100,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_LinkAndTimeItemCreateModes()
+		public void LinkAndTimeItemCreateModes()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -128,7 +128,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_MakeSureVisibleSizeOverrideAndQuantify()
+		public void MakeSureVisibleSizeOverrideAndQuantify()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{

@@ -59,7 +59,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void R1_R2_EvaluationCountsDownExpiresAndRefusesATamperedCookie()
+		public void EvaluationCountsDownExpiresAndRefusesATamperedCookie()
 		{
 			Assert.Equal("Evaluation, days left 30", RunProgram("LZ1234", "0123456789ABCDEF"));
 			string cookie = CookieKey().GetValue("regcookie").ToString();
@@ -79,7 +79,7 @@ namespace GanttTests
 		}
 
 		[Fact(Skip = "Mono 6.8 from Debian 12 finds xdg-open but never starts it (ShellExecuteEx_internal keeps the first try's failure): Process.Start fails with 'Cannot find the specified file'")]
-		public void R3_TheLinkHandsTheProductPageToTheDesktopOpener()
+		public void TheLinkHandsTheProductPageToTheDesktopOpener()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "opener" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
@@ -104,7 +104,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void L1_KeymakerPublicCalls()
+		public void KeymakerPublicCalls()
 		{
 			string[] help = KeymakerLogic.Help_Url("MyApp.EXE");
 			Assert.Equal("ApplicationName = myapp.exe", help[1]);
@@ -122,7 +122,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void L2_GanttRunsAnywhereAtRunTimeAndNagsAnExpiredCopyInDesignMode()
+		public void GanttRunsAnywhereAtRunTimeAndNagsAnExpiredCopyInDesignMode()
 		{
 			InstalledDaysAgo(31);
 			using (Gantt runtime = new Gantt())

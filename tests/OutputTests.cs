@@ -39,7 +39,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_PrintPreviewAlternatesSpanAndContinuation()
+		public void PrintPreviewAlternatesSpanAndContinuation()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -70,7 +70,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_PrintWithScalingAndCramOnOnePage()
+		public void PrintWithScalingAndCramOnOnePage()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -93,7 +93,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G8_ImageMapsAndG7_Serialization()
+		public void ImageMapsAndSerialization()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "out" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);

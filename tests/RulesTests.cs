@@ -12,7 +12,7 @@ namespace GanttTests
 	public class RulesTests
 	{
 		[Fact]
-		public void G2_BarsKeepOutOfBlockedTimeAtStartUpAndOnMoves()
+		public void BarsKeepOutOfBlockedTimeAtStartUpAndOnMoves()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -37,7 +37,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_ExpandRowOnCollision()
+		public void ExpandRowOnCollision()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{

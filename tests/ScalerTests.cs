@@ -18,7 +18,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G9_PanButtonsDraggingAndWheel()
+		public void PanButtonsDraggingAndWheel()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -49,7 +49,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G7_BiggerJumpAndAPanClampedAtTheBound()
+		public void BiggerJumpAndAPanClampedAtTheBound()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
@@ -74,7 +74,7 @@ namespace GanttTests
 		}
 
 		[Fact]
-		public void G2_HideSomeHoursTakesThemOutOfTheScale()
+		public void HideSomeHoursTakesThemOutOfTheScale()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{

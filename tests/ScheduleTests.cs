@@ -9,7 +9,7 @@ namespace GanttTests
 	public class ScheduleTests
 	{
 		[Fact]
-		public void G2_ScheduleModeTurnsTheViewMovesBarsDownAndTurnsBack()
+		public void ScheduleModeTurnsTheViewMovesBarsDownAndTurnsBack()
 		{
 			using (GanttWindow w = new GanttWindow())
 			{
